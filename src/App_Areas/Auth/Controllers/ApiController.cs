@@ -9,7 +9,6 @@ using Briraria.Platform.Identity.Model;
 using Briraria.Platform.Identity.Module;
 using Briraria.Platform.Identity.Module.Controllers;
 using Briraria.Platform.Identity.Module.Functional;
-using Briraria.Platform.Identity.Module.Services.SessionCollisionProvider;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;

@@ -10,7 +10,6 @@ using Briraria.Delo.Identity.Module.Extensions;
 using Briraria.Delo.Identity.Module.Localization;
 using Briraria.Delo.Identity.Module.Services;
 using Briraria.Delo.Platform.Storage;
-using Briraria.Delo.Platform.Storage.Constants;
 using Briraria.Delo.Platform.Storage.Helpers;
 using Briraria.Delo.Platform.Storage.Helpers.Rights;
 using Briraria.Delo.Platform.Storage.License;
@@ -119,7 +118,7 @@ namespace Briraria.Delo.Identity.Module
             {
                 return BrirariaSignInResult.Fail(CommonErrors.USER_LOCKED_OUT, "USER_LOCKED_OUT");
             }
-            return BrirariaSignInResult.Success();
+            return await _sessionChecker.CheckAsync(new SessionCollisionCheckerParams(), cancellationToken);
         }
 
         private static string FixReturnUrl(string returnUrl)
