@@ -76,7 +76,7 @@ namespace Briraria.Platform.Identity.Module.Extensions
                 o.Events.OnRedirectToAccessDenied = Forbidden;
             });
             builder.Services.AddAuthorizationBuilder()
-                .AddPolicy("BrirariaAnySchemaPolicy", p => p.AddAuthenticationSchemes("BrirariaSession", "BrirariaTempSession").RequireAuthenticatedUser())
+                .AddPolicy("BrirariaAnySchemaPolicy", p => p.AddAuthenticationSchemes("BrirariaTempSession", "BrirariaSession").RequireAuthenticatedUser())
                 .AddPolicy("BrirariaTmpSchemaPolicy", p => p.AddAuthenticationSchemes("BrirariaTempSession").RequireAuthenticatedUser())
                 .AddPolicy("BrirariaRegularSchemaPolicy", p => p.AddAuthenticationSchemes("BrirariaSession").RequireAuthenticatedUser());
             return builder;
