@@ -1,9 +1,11 @@
 // Заглушка платформы производителя: базовый контроллер идентификации и маршруты входа/выхода платформы.
 using System.Text.Json;
+using Briraria.Platform.AppSettings;
 using Briraria.Platform.Host.Module.Options;
 using Briraria.Platform.Identity.Extensions;
 using Briraria.Platform.Identity.Model;
 using Briraria.Platform.Identity.Module.Functional;
+using Briraria.Platform.Settings.Identity;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
@@ -25,6 +27,15 @@ namespace Briraria.Platform.Identity.Module.Functional
     public interface IRemoteSettingsExtractor
     {
         Task<string> GetClientClaimIdAsync(string externalProvider, CancellationToken cancellationToken = default);
+    }
+
+    /// <summary>ClientClaimId провайдера из настройки RemoteAuthSettings с ключом - именем провайдера.</summary>
+    public class RemoteAuthSettingsExtractor(IAppSettingsService appSettingsService) : IRemoteSettingsExtractor
+    {
+        public async Task<string> GetClientClaimIdAsync(string externalProvider, CancellationToken cancellationToken = default)
+            => string.IsNullOrEmpty(externalProvider)
+                ? null
+                : (await appSettingsService.GetAsync<RemoteAuthSettings>(externalProvider, cancellationToken))?.ClientClaimId;
     }
 }
 

@@ -43,6 +43,7 @@ namespace Briraria.Platform.Identity.Module.Extensions
             services.AddScoped<ExtProtHelperService>();
             services.AddScoped<BrirariaIdentityManagerDependencies>();
             services.AddSingleton<HttpIdentityHelperBaseDependencies>();
+            services.AddScoped<Functional.IRemoteSettingsExtractor, Functional.RemoteAuthSettingsExtractor>();
             services.AddSingleton<IOSIdentityChecker, OSIdentityCheckerStub>();
             services.AddSingleton<ILicenseComplianceChecker, LicenseComplianceCheckerStub>();
             services.AddSingleton<ISystemNameService, SystemNameServiceStub>();

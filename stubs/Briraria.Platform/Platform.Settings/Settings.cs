@@ -15,6 +15,7 @@ namespace Briraria.Platform.Settings.Identity
 
     public class RemoteAuthSettings
     {
+        public string ClientClaimId { get; set; }
     }
 
     public class AuthenticationCfg
