@@ -11,7 +11,7 @@ var builder = WebApplication.CreateBuilder(args);
 
 var module = new Startup(builder.Configuration);
 module.ConfigureServices(builder.Services);
-var authentication = builder.Services.AddAuthentication("BrirariaSession");
+var authentication = builder.Services.AddAuthentication("BrirariaAnySession");
 module.ConfigureAuthenticationServices(authentication);
 // Вместо Kerberos и внешнего OpenID-провайдера
 authentication.AddScheme<AuthenticationSchemeOptions, NegotiateStandInHandler>("Negotiate", null);

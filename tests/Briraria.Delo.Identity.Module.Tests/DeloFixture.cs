@@ -27,7 +27,8 @@ public class DeloFixture : WebApplicationFactory<Program>
     public T Scalar<T>(string sql)
     {
         using var scope = Services.CreateScope();
-        return scope.ServiceProvider.GetRequiredService<DataContext>().Database.SqlQueryRaw<T>($"select ({sql}) as \"Value\"").AsEnumerable().Single();
+        var query = $"select ({sql}) as \"Value\"";
+        return scope.ServiceProvider.GetRequiredService<DataContext>().Database.SqlQueryRaw<T>(query).AsEnumerable().Single();
     }
 }
 

@@ -75,6 +75,7 @@ public class ExternalBindTests(DeloFixture fixture) : DeloTestBase(fixture)
         var bound = await BindAsync(temp, $"&externalId=ext-{name}");
         Assert.Equal(HttpStatusCode.OK, bound.StatusCode);
         Assert.Equal(1, Bound(name));
+        Assert.Equal(1, Fixture.Scalar<int>($"select count(*) from ext_prot where oper = 'UPDATE' and success and info like '%({name})%'"));
         Assert.Equal("/ArmSite/Site/ArmMain.html", (await PostAsync(temp, "/identity/api/terminate", new { code = "Terminate" })).GetProperty("redirectUrl").GetString());
     }
 }

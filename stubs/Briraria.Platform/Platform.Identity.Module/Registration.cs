@@ -63,9 +63,13 @@ namespace Briraria.Platform.Identity.Module.Extensions
                 events.OnRedirectToAccessDenied = Forbidden;
                 return events;
             });
+            var sessionCookieName = configuration["Authentication:SessionCookieName"] ?? "BrirariaSession";
+            // схема по умолчанию: обычная сессия, если есть её cookie, иначе временная
+            builder.AddPolicyScheme("BrirariaAnySession", null, o => o.ForwardDefaultSelector = context =>
+                context.Request.Cookies.ContainsKey(sessionCookieName) ? "BrirariaSession" : "BrirariaTempSession");
             builder.AddCookie("BrirariaSession", o =>
             {
-                o.Cookie.Name = configuration["Authentication:SessionCookieName"] ?? "BrirariaSession";
+                o.Cookie.Name = sessionCookieName;
                 o.EventsType = eventsType;
             });
             builder.Services.AddOptions<CookieAuthenticationOptions>("BrirariaSession")
