@@ -1,6 +1,7 @@
 // Заглушка платформы производителя: контракты идентификации (менеджеры пользователя и сессий, результаты входа).
 using System.Security.Claims;
 using Briraria.Platform.DbDateTime;
+using Briraria.Platform.Identity.Extensions;
 using Briraria.Platform.Identity.Model;
 using LazyCache;
 using Microsoft.AspNetCore.Authentication;
@@ -153,7 +154,7 @@ namespace Briraria.Platform.Identity
         public async Task AddIdentityAsync(HttpRequestMessage message, CancellationToken cancellationToken = default)
         {
             var context = deps.ContextAccessor.HttpContext;
-            var sessionId = context.User.FindFirst(Extensions.ClaimsPrincipalExtensions.SessionIdClaim)?.Value;
+            var sessionId = context.User.GetBrirariaSessionId();
             var sessionCookie = sessionId != null
                 ? await GetSessionCookieAsync(sessionId, cancellationToken)
                 : context.Request.Cookies[SessionCookieName];
