@@ -60,6 +60,8 @@ public abstract class DeloTestBase
         return name;
     }
 
+    protected int Count(string sql) => Fixture.Scalar<int>($"select count(*) {sql}");
+
     protected HttpClient Client(WebApplicationFactory<Program> factory = null)
         => (factory ?? Fixture).CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 

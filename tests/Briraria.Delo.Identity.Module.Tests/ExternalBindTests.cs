@@ -43,7 +43,7 @@ public class ExternalBindTests(DeloFixture fixture) : DeloTestBase(fixture)
         var unbound = await PostAsync(client, "/identity/api/unbind", Unbind);
         Assert.True(unbound.GetProperty("success").GetBoolean());
         Assert.Equal(0, Bound(name));
-        Assert.Equal(2, Fixture.Scalar<int>($"select count(*) from ext_prot where oper = 'UPDATE' and success and info like '%({name})%'"));
+        Assert.Equal(2, Count($"from ext_prot where oper = 'UPDATE' and success and info like '%({name})%'"));
         var again = await PostAsync(client, "/identity/api/unbind", Unbind);
         Assert.Equal("NOT_BOUND", again.GetProperty("code").GetString());
     }
@@ -75,7 +75,7 @@ public class ExternalBindTests(DeloFixture fixture) : DeloTestBase(fixture)
         var bound = await BindAsync(temp, $"&externalId=ext-{name}");
         Assert.Equal(HttpStatusCode.OK, bound.StatusCode);
         Assert.Equal(1, Bound(name));
-        Assert.Equal(1, Fixture.Scalar<int>($"select count(*) from ext_prot where oper = 'UPDATE' and success and info like '%({name})%'"));
+        Assert.Equal(1, Count($"from ext_prot where oper = 'UPDATE' and success and info like '%({name})%'"));
         Assert.Equal("/ArmSite/Site/ArmMain.html", (await PostAsync(temp, "/identity/api/terminate", new { code = "Terminate" })).GetProperty("redirectUrl").GetString());
     }
 }

@@ -12,8 +12,6 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
 {
     private const string ArmMain = "/ArmSite/Site/ArmMain.html";
 
-    private int Count(string sql) => Fixture.Scalar<int>($"select count(*) {sql}");
-
     /// <summary>Изменение сессии пользователя через сохранение платформы (со сбросом кэша сессий).</summary>
     private async Task ChangeSessionAsync(string userName, Action<WapiSession> change)
     {

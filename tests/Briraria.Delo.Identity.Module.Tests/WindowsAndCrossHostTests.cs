@@ -41,6 +41,6 @@ public class WindowsAndCrossHostTests(DeloFixture fixture) : DeloTestBase(fixtur
         var cookie = Fixture.Scalar<string>($"select sid from wapi_session w join user_cl u on u.isn_lclassif = w.uisn where classif_name = '{name}'");
         direct.DefaultRequestHeaders.Add("Cookie", $"BrirariaSession={cookie}");
         Assert.Equal(401, await StatusOfAuthorizedGetAsync(direct));
-        Assert.Equal(0, Fixture.Scalar<int>($"select count(*) from wapi_session where sid = '{cookie}'"));
+        Assert.Equal(0, Count($"from wapi_session where sid = '{cookie}'"));
     }
 }
