@@ -71,6 +71,7 @@ namespace Briraria.Delo.Identity.Module
         public async Task<bool> LoadUserByOsUserNameAsync(string osUserName, CancellationToken cancellationToken = default)
         {
             var isn = await _dbHelper.GetUserIsnByNameOS(osUserName, cancellationToken);
+            if (isn == 0) return false; // 0 — пользователь ОС не сопоставлен
             var userName = await _dataContext.UsersCl.Where(u => u.IsnLclassif == isn).Select(u => u.ClassifName).SingleOrDefaultAsync(cancellationToken);
             _logger.LogDebug("Пользователь ОС '{osUserName}' сопоставлен пользователю '{userName}'", osUserName, userName);
             return await LoadUserByUserNameAsync(userName, cancellationToken);
@@ -87,7 +88,7 @@ namespace Briraria.Delo.Identity.Module
 
             // Хэш пароля хранит СУБД для логина пользователя (ORACLE_ID)
             var hash = (string)await _dbHelper.ExecuteScalarAsync(
-                sqlText: $"select password_hash from sys.sql_logins where name = {CurrentUser.OracleId}",
+                sqlText: $"select convert(varchar(max), password_hash, 2) from sys.sql_logins where name = {CurrentUser.OracleId}",
                 pgSqlText: $"select password_hash from dbms_login where login_name = {CurrentUser.OracleId}",
                 oraText: $"select spare4 from sys.user$ where name = {CurrentUser.OracleId}",
                 cancellationToken: cancellationToken);

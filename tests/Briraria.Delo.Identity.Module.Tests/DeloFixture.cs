@@ -53,6 +53,7 @@ public abstract class DeloTestBase
         var id = isn ?? Interlocked.Increment(ref _nextIsn);
         var name = $"user{Interlocked.Increment(ref _nextIsn)}";
         Fixture.Sql($"""
+            delete from user_cl where isn_lclassif = {id};
             insert into user_cl (isn_lclassif, classif_name, surname_patron, deleted, av_systems, delo_rights, tech_rights, oracle_id, os_login)
             values ({id}, '{name}', 'Фамилия {name}', {deleted}, '{avSystems}', '{deloRights}', '{techRights}', '{name.ToUpperInvariant()}', '{name}@corp');
             insert into dbms_login values ('{name.ToUpperInvariant()}', oracle_s_hash('Secret1!'));

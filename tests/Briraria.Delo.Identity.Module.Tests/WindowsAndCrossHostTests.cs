@@ -14,12 +14,15 @@ public class WindowsAndCrossHostTests(DeloFixture fixture) : DeloTestBase(fixtur
     public async Task WindowsSignIn_MapsOsNameToUser(bool known)
     {
         var name = CreateUser();
+        CreateUser(isn: 0); // GetUserIsnByNameOS отвечает 0, когда пользователь ОС не найден
+        var sessionsOfIsn0 = Count("from wapi_session where uisn = 0");
         var client = Client();
         client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", $"Negotiate CORP\\{(known ? name : "stranger")}");
         var answer = await PostAsync(client, "/account/windows-login", new { });
         Assert.Equal(known, answer.GetProperty("success").GetBoolean());
         client.DefaultRequestHeaders.Remove("Authorization");
         Assert.Equal(known ? 200 : 401, await StatusOfAuthorizedGetAsync(client));
+        Assert.Equal(sessionsOfIsn0, Count("from wapi_session where uisn = 0"));
     }
 
     [Fact]
