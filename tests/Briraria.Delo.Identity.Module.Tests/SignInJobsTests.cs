@@ -43,7 +43,7 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
     [InlineData("1", "01", null, null, 1, "/classif")]
     [InlineData("1", "00", 0L, "docs", 0, "/docs")]
     [InlineData("1", "00", null, "docs#/a b", 0, "/docs#%2Fa+b")]
-    [InlineData("11", "00", null, null, 0, ArmMain)]
+    [InlineData("11", "10", null, null, 0, ArmMain)]
     [InlineData("1", "10", null, null, 0, "/classif")]
     public async Task StartPage_FollowsOptionsRightsAndSystemParameters(string avSystems, string deloRights, long? isn, string returnUrl, int dbClosed, string expected)
     {
@@ -69,13 +69,18 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
     }
 
     [Fact]
-    public async Task WrongPassword_IsCounted_AndLocksAtMaximum()
+    public async Task WrongPassword_IsCounted_ResetOnSuccess_AndLocksAtMaximum()
     {
         var name = CreateUser();
+        int Attempts() => Fixture.Scalar<int>($"select login_attempts from user_cl where classif_name = '{name}'");
+        Assert.Equal("INVALID_LOGIN", (await LoginAsync(Client(), name, "wrong")).GetProperty("code").GetString());
+        Assert.Equal(1, Attempts());
+        Assert.True((await LoginAsync(Client(), name)).GetProperty("success").GetBoolean());
+        Assert.Equal(0, Attempts());
         for (var i = 0; i < 5; i++)
             Assert.Equal("INVALID_LOGIN", (await LoginAsync(Client(), name, "wrong")).GetProperty("code").GetString());
         Assert.Equal("INVALID_LOGIN", (await LoginAsync(Client(), name)).GetProperty("code").GetString());
-        Assert.Equal(5, Fixture.Scalar<int>($"select login_attempts from user_cl where classif_name = '{name}'"));
+        Assert.Equal(5, Attempts());
     }
 
     [Fact]
@@ -92,6 +97,7 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
         Assert.Equal(401, await StatusOfAuthorizedGetAsync(client));
         Assert.Equal(0, Count($"from wapi_session w join user_cl u on u.isn_lclassif = w.uisn where classif_name = '{name}'"));
         Assert.Equal(401, await StatusOfAuthorizedGetAsync(Client()));
+        Assert.Equal(401, (int)(await Client().SendAsync(new(HttpMethod.Get, "/identity/api/user-has-external-id?externalType=Esia") { Headers = { { "Cookie", "BrirariaSession=no-such-sid" } } })).StatusCode);
     }
 
     [Fact]

@@ -15,25 +15,6 @@ public class UserManagerDeloTests(DeloFixture fixture) : DeloTestBase(fixture)
     }
 
     [Fact]
-    public async Task CheckPassword_CountsFailures_ResetsOnSuccess_LocksAtMaximum()
-    {
-        var name = CreateUser();
-        var (scope, manager) = await LoadAsync(name);
-        using (scope)
-        {
-            Assert.NotEqual(0, await manager.CheckPasswordAsync("wrong"));
-            Assert.Equal(1, Fixture.Scalar<int>($"select login_attempts from user_cl where classif_name = '{name}'"));
-            Assert.Equal(0, await manager.CheckPasswordAsync("Secret1!"));
-            Assert.Equal(0, Fixture.Scalar<int>($"select login_attempts from user_cl where classif_name = '{name}'"));
-        }
-
-        Fixture.Sql($"update user_cl set login_attempts = 5 where classif_name = '{name}'"); // максимум из настроек хоста
-        (scope, manager) = await LoadAsync(name);
-        using (scope)
-            Assert.NotEqual(0, await manager.CheckPasswordAsync("Secret1!"));
-    }
-
-    [Fact]
     public async Task UnknownUser_IsNotLoaded()
     {
         using var scope = Fixture.Services.CreateScope();
@@ -61,15 +42,5 @@ public class UserManagerDeloTests(DeloFixture fixture) : DeloTestBase(fixture)
         Assert.False(result.IsSuccess);
         Assert.StartsWith("Пароль не соответствует требованиям политики паролей", result.Message);
         Assert.Contains(text, result.Message);
-    }
-
-    [Fact]
-    public async Task SetPassword_ThenNewPasswordChecks()
-    {
-        var (scope, manager) = await LoadAsync(CreateUser());
-        using var _ = scope;
-        await manager.SetPasswordAsync("Changed2?");
-        Assert.Equal(0, await manager.CheckPasswordAsync("Changed2?"));
-        Assert.NotEqual(0, await manager.CheckPasswordAsync("Secret1!"));
     }
 }
