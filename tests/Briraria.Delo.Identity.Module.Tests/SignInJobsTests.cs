@@ -97,7 +97,9 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
         Assert.Equal(401, await StatusOfAuthorizedGetAsync(client));
         Assert.Equal(0, Count($"from wapi_session w join user_cl u on u.isn_lclassif = w.uisn where classif_name = '{name}'"));
         Assert.Equal(401, await StatusOfAuthorizedGetAsync(Client()));
-        Assert.Equal(401, (int)(await Client().SendAsync(new(HttpMethod.Get, "/identity/api/user-has-external-id?externalType=Esia") { Headers = { { "Cookie", "BrirariaSession=no-such-sid" } } })).StatusCode);
+        var unknownSid = Client();
+        unknownSid.DefaultRequestHeaders.Add("Cookie", "BrirariaSession=no-such-sid");
+        Assert.Equal(401, await StatusOfAuthorizedGetAsync(unknownSid));
     }
 
     [Fact]
