@@ -211,7 +211,7 @@ namespace Briraria.Delo.Identity.Module
             if (!string.IsNullOrEmpty(app))
             {
                 foreach (var x in await _dataContext.WapiSessions
-                    .Where(p => p.Uisn == userId && p.App == null)
+                    .Where(p => p.Uisn == userId && p.App == app)
                     .AsNoTracking()
                     .ToListAsync(cancellationToken))
                 {
@@ -241,7 +241,7 @@ namespace Briraria.Delo.Identity.Module
         public override async Task<string> GetSidBySessionIdAsync(string sessionId, CancellationToken cancellationToken = default(CancellationToken))
         {
             var session = await _wapiSessionCachingService.GetWapiSessionAsync(long.Parse(sessionId));
-            return session.Sid;
+            return session?.Sid;
         }
     }
 }

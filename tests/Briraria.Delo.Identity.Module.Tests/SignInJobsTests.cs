@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using Briraria.Delo.Platform.Storage.Extensions;
 using Briraria.Delo.Platform.Storage.Model;
+using Briraria.Platform.Identity;
+using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -22,6 +25,13 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
         await ((IDataContext)context).SaveChangesAsync(scope.ServiceProvider, context.CreateMutationContext(null));
     }
 
+    /// <summary>Менеджер сессий модуля из области, как в запросе хоста.</summary>
+    private static SessionManagerDelo SessionManager(IServiceScope scope)
+    {
+        scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+        return (SessionManagerDelo)scope.ServiceProvider.GetRequiredService<ISessionManager<IWapiSession, long>>();
+    }
+
     [Fact]
     public async Task PasswordSignIn_GivesStartPage_Session_AuditAndConnectionLog()
     {
@@ -35,6 +45,24 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
         Assert.Equal(1, Count($"from wapi_session w join user_cl u on u.isn_lclassif = w.uisn where classif_name = '{name}'"));
         Assert.Equal(1, Count($"from ext_prot where oper = 'LOGIN' and success and user_name = '{name}'"));
         Assert.Equal(1, Count($"from connection_log where delo_user = '{name}' and application = 'Briraria.Delo.Identity' and version = '25.3.0.0'"));
+    }
+
+    [Fact]
+    public async Task AppSession_ReplacesThatAppsSessions_KeepsSignInSession()
+    {
+        var name = CreateUser();
+        var client = Client();
+        await LoginAsync(client, name);
+        var isn = Fixture.Scalar<long>($"select isn_lclassif from user_cl where classif_name = '{name}'");
+        var app = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, isn.ToString()),
+            new Claim("http://schemas.briraria.ru/platform/identity/claims/eosdeloapp", "Canc")], "app"));
+        for (var i = 0; i < 2; i++)
+        {
+            using var scope = Fixture.Services.CreateScope();
+            await SessionManager(scope).CreateSessionAsync(app);
+        }
+        Assert.Equal(200, await StatusOfAuthorizedGetAsync(client));
+        Assert.Equal(1, Count($"from wapi_session where uisn = {isn} and app = 'Canc'"));
     }
 
     [Theory]
@@ -180,11 +208,14 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
         var name = CreateUser();
         var client = Client();
         await LoginAsync(client, name);
+        var sessionId = Fixture.Scalar<long>($"select isl_sid from wapi_session w join user_cl u on u.isn_lclassif = w.uisn where classif_name = '{name}'");
         var response = await client.PostAsync("/account/logout", null);
 
         Assert.Contains(response.Headers.GetValues("Set-Cookie"), c => c.StartsWith("BrirariaSession=;"));
         Assert.Equal(1, Count($"from ext_prot where oper = 'LOGOUT' and success and user_name = '{name}'"));
         Assert.Equal(0, Count($"from wapi_session w join user_cl u on u.isn_lclassif = w.uisn where classif_name = '{name}'"));
         Assert.Equal(401, await StatusOfAuthorizedGetAsync(client));
+        using var scope = Fixture.Services.CreateScope();
+        Assert.Null(await SessionManager(scope).GetSidBySessionIdAsync(sessionId.ToString()));
     }
 }
