@@ -55,7 +55,7 @@ public class SignInJobsTests(DeloFixture fixture) : DeloTestBase(fixture)
         await LoginAsync(client, name);
         var isn = Fixture.Scalar<long>($"select isn_lclassif from user_cl where classif_name = '{name}'");
         var app = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, isn.ToString()),
-            new Claim("http://schemas.briraria.ru/platform/identity/claims/eosdeloapp", "Canc")], "app"));
+            new Claim(Briraria.Platform.Identity.Extensions.ClaimsPrincipalExtensions.AppClaim, "Canc")], "app"));
         for (var i = 0; i < 2; i++)
         {
             using var scope = Fixture.Services.CreateScope();
