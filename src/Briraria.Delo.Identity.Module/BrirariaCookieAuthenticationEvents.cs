@@ -63,9 +63,9 @@ namespace Briraria.Delo.Identity.Module
             // Валидируем, что сессия соответствует ожидаемому host_id,
             // прежде чем делать с ней что-либо еще
 
-            var isNotCorrectCrossServerValidation = await _sessionCrossHostValidator.ValidateAsync(session);
+            var isCorrectCrossServerValidation = await _sessionCrossHostValidator.ValidateAsync(session);
 
-            if (!isNotCorrectCrossServerValidation)
+            if (!isCorrectCrossServerValidation)
             {
                 _logger.LogInformation("Сессия не прошла проверку на корректность межсерверного запроса. sessionId={sessionId}", sessionId);
                 context.HttpContext.SetNoSessionMessage();

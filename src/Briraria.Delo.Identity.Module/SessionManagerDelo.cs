@@ -201,7 +201,7 @@ namespace Briraria.Delo.Identity.Module
         {
             var timeout = await GetTimeoutAsync(cancellationToken);
             var dt = await DbDateTime.UtcNowAsync(cancellationToken);
-            var p = dt.Add(TimeSpan.FromMinutes(timeout));
+            var expirationTime = dt.Add(TimeSpan.FromMinutes(timeout));
             var userId = Convert.ToInt64(principal.GetUserIdAny());
             var user = await _userCachingService.GetUserAsync(userId, cancellationToken);
             //закрываем все неактивные сессии WAPI-приложений текущего пользователя
@@ -220,10 +220,10 @@ namespace Briraria.Delo.Identity.Module
             }
             
             var sid = SessionIdGenerationHelper.NewSessionId(_context);
-            Logger.LogDebug("Создание новой сессии. Uisn: {userId}; sessionId: {sid}; ExpirationTime: {expTime}", userId, sid, p);
+            Logger.LogDebug("Создание новой сессии. Uisn: {userId}; sessionId: {sid}; ExpirationTime: {expTime}", userId, sid, expirationTime);
             var session = _dataContext.CreateWapiSession();
             session.DbSpid = null;
-            session.ExpirationTime = p;
+            session.ExpirationTime = expirationTime;
             session.LastRequestTime = dt;
             session.LoginTime = dt;
             session.Sid = sid;
@@ -234,7 +234,7 @@ namespace Briraria.Delo.Identity.Module
             await _dataContext.SaveChangesAsync(_serviceProvider,
                 _dataContext.CreateMutationContext(user, false, null, default, cancellationToken));
             _dataContext.ChangeTracker.Clear();
-            Logger.LogInformation("Создание новой сессии выполнено успешно. Uisn: {userId}; sessionId: {sid}; ExpirationTime: {expTime}", userId, sid, p);
+            Logger.LogInformation("Создание новой сессии выполнено успешно. Uisn: {userId}; sessionId: {sid}; ExpirationTime: {expTime}", userId, sid, expirationTime);
             return SessionCreateResult.Success(session.IslSid.Value.ToString());
         }
 

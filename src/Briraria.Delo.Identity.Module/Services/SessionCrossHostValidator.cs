@@ -17,8 +17,8 @@ namespace Briraria.Delo.Identity.Module.Services
 
         public virtual Task<bool> ValidateAsync(IWapiSession session)
         {
-            var hcaAddress = _contextAccessor.HttpContext.GetBackendAddress();
-            var isValid = session.AppServer == hcaAddress
+            var backendAddress = _contextAccessor.HttpContext.GetBackendAddress();
+            var isValid = session.AppServer == backendAddress
                           || _contextAccessor.HttpContext.Request.Headers.Any(h => h.Key == "CrossHost");
             return Task.FromResult(isValid);
         }

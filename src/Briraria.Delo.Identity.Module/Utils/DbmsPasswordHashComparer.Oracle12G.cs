@@ -22,9 +22,9 @@ namespace Briraria.Delo.Identity.Module.Utils
             var speedyKeySaltBytes = ConcatByteArrays(saltOracleBytes, Encoding.ASCII.GetBytes("AUTH_PBKDF2_SPEEDY_KEY"));
             var keyBytes = Rfc2898DeriveBytes.Pbkdf2(passwordBytes, speedyKeySaltBytes, 4096, HashAlgorithmName.SHA512, 64);
             // Хэшировать ключ и соль
-            var hashBytes2 = SHA512.HashData(ConcatByteArrays(keyBytes, saltOracleBytes));
+            var computedHashBytes = SHA512.HashData(ConcatByteArrays(keyBytes, saltOracleBytes));
             // Неверно
-            if (!hashBytes2.SequenceEqual(hashBytes[..64]))
+            if (!computedHashBytes.SequenceEqual(hashBytes[..64]))
                 return false;
 
             // Верно

@@ -72,9 +72,9 @@ namespace Briraria.Delo.Identity.Module.Utils
             // Конкатенировать пароль и соль
             var concatBytes = ConcatByteArrays(passwordBytes, saltSqlServerBytes);
             // Хэшировать выражение
-            var hashBytes2 = hashAlg.ComputeHash(concatBytes);
+            var computedHashBytes = hashAlg.ComputeHash(concatBytes);
             // Неверно
-            if (!hashBytes2.SequenceEqual(hashBytes[4..]))
+            if (!computedHashBytes.SequenceEqual(hashBytes[4..]))
                 return false;
 
             // Верно
@@ -102,9 +102,9 @@ namespace Briraria.Delo.Identity.Module.Utils
             // Конкатенировать пароль и соль
             var concatBytes = ConcatByteArrays(passwordBytes, saltOracleBytes);
             // Хэшировать выражение
-            var hashBytes2 = hashAlg.ComputeHash(concatBytes);
+            var computedHashBytes = hashAlg.ComputeHash(concatBytes);
             // Неверно
-            if (!hashBytes2.SequenceEqual(hashBytes[..20]))
+            if (!computedHashBytes.SequenceEqual(hashBytes[..20]))
                 return false;
 
             // Верно
