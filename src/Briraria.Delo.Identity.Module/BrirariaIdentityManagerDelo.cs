@@ -96,8 +96,7 @@ namespace Briraria.Delo.Identity.Module
         {
             var osUser = Context.User.GetUserName(i => i.AuthenticationType == "Negotiate" || i.AuthenticationType == "Kerberos");
 
-            var res = await _OSIdentityChecker.GetUserPrincipalNameAsync(osUser, cancellationToken);
-            return res;
+            return await _OSIdentityChecker.GetUserPrincipalNameAsync(osUser, cancellationToken);
         }
 
         protected override async Task<BrirariaSignInResult> ValidateLoginAsync(CancellationToken cancellationToken = default)

@@ -41,7 +41,7 @@ namespace Briraria.Delo.Identity.Module
             ILogger<SessionManagerDelo> logger, IDbDateTime dbDateTime, IAppCache cache,
             IHttpContextAccessor contextAccessor, IAppSettingsService appSettingsService, TimeLogger<SessionManagerDelo> timeLogger, 
             WapiSessionCachingService wapiSessionCachingService) :
-                base((ILogger<SessionManagerBaseDb<IWapiSession, long>>) logger, cache, dbDateTime)
+                base(logger, cache, dbDateTime)
         {
             _serviceProvider = serviceProvider;
             _dataContext = dataContext;
@@ -151,20 +151,18 @@ namespace Briraria.Delo.Identity.Module
 
         public override async Task<IWapiSession> GetSessionAsync(long sessionId, CancellationToken cancellationToken = default(CancellationToken))
         {
-            var session = await _dataContext.WapiSessions
+            return await _dataContext.WapiSessions
                 .Where(p => p.IslSid == sessionId)
                 .AsNoTracking()
                 .SingleOrDefaultAsync(cancellationToken);
-            return session;
         }
 
         public override async Task<IWapiSession> GetSessionBySidAsync(string sid, CancellationToken cancellationToken = default(CancellationToken))
         {
-            var session = await _dataContext.WapiSessions
+            return await _dataContext.WapiSessions
                 .Where(p => p.Sid == sid)
                 .AsNoTracking()
                 .SingleOrDefaultAsync(cancellationToken);
-            return session;
         }
 
         public override async Task<IEnumerable<Claim>> GetClaimsAsync(string sid, CancellationToken cancellationToken = default(CancellationToken))
@@ -190,11 +188,10 @@ namespace Briraria.Delo.Identity.Module
 
         public async Task<IEnumerable<IWapiSession>> GetSessionsByUserIdAsync(long userId, CancellationToken cancellationToken = default(CancellationToken))
         {
-            var session = await _dataContext.WapiSessions
+            return await _dataContext.WapiSessions
                 .Where(p => p.Uisn == userId)
                 .AsNoTracking()
                 .ToListAsync(cancellationToken);
-            return session;
         }
 
         public override async Task<SessionCreateResult> CreateSessionAsync(ClaimsPrincipal principal, CancellationToken cancellationToken = default(CancellationToken))

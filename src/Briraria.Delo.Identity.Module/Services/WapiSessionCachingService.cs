@@ -38,19 +38,17 @@ namespace Briraria.Delo.Identity.Module.Services
         protected override async Task<string> GetAltFunc(IDataContextCaching dbContext, long? islSid,
             CancellationToken cancellationToken)
         {
-            var row = await dbContext.WapiSessions
+            return await dbContext.WapiSessions
                 .Where(p => p.IslSid == islSid)
                 .Select(p => p.Sid)
                 .SingleOrDefaultAsync(cancellationToken);
-            return row;
         }
 
         public async Task<IWapiSession> GetWapiSessionAsync(string sid, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrEmpty(sid))
                 return default;
-            var row = await GetOrAddAsync(sid, cancellationToken);
-            return row;
+            return await GetOrAddAsync(sid, cancellationToken);
         }
 
         public async Task<IWapiSession> GetWapiSessionAsync(long? islSid,
@@ -58,8 +56,7 @@ namespace Briraria.Delo.Identity.Module.Services
         {
             if (!islSid.HasValue)
                 return default;
-            var row = await GetOrAddAsync(islSid, cancellationToken);
-            return row;
+            return await GetOrAddAsync(islSid, cancellationToken);
         }
     }
 }
